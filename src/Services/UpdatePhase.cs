@@ -1,0 +1,10 @@
+namespace NostalgieLauncher.Services;
+
+internal enum UpdatePhase
+{
+    Connecting,
+    Verifying,
+    Downloading,
+    Ready,
+    Error
+}
