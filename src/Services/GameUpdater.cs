@@ -123,6 +123,10 @@ internal sealed class GameUpdater
                 File.Delete(temp);
                 throw new InvalidDataException($"Plik {entry.Path} z serwera ma błędną sumę kontrolną");
             }
+            // HTTP carries no file modes: the new file keeps the old one's, so System/L2.exe stays
+            // executable outside Windows.
+            if (!OperatingSystem.IsWindows() && File.Exists(target))
+                File.SetUnixFileMode(temp, File.GetUnixFileMode(target));
             File.Move(temp, target, true);
             var info = new FileInfo(target);
             cache[entry.Path] = new FileCacheEntry(entry.Hash, info.Length, info.LastWriteTimeUtc.Ticks);
@@ -132,7 +136,7 @@ internal sealed class GameUpdater
         progress.Report(new UpdateProgress
         {
             Phase = UpdatePhase.Ready,
-            Status = "Klient jest aktualny",
+            Status = "Aktualizacja zakończona",
             Detail = outdated.Count > 0 ? $"Zaktualizowano plików: {outdated.Count}" : "",
             Percent = 100,
             BytesDownloaded = done,
