@@ -161,7 +161,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var exe = Path.Combine(_installPath, "System\\L2.exe");
+        var exe = Path.Combine(_installPath, "System", "L2.exe");
         if (!File.Exists(exe))
         {
             ApplyProgress(new UpdateProgress
