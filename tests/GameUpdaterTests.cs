@@ -51,7 +51,7 @@ public sealed class GameUpdaterTests : IDisposable
     }
 
     [Fact]
-    public async Task Second_run_downloads_nothing()
+    public async Task Second_run_downloads_nothing_until_a_file_changes()
     {
         Publish("System/L2.exe", "new client");
         await RunAsync();
@@ -63,6 +63,11 @@ public sealed class GameUpdaterTests : IDisposable
         Assert.Equal(1, _requests); // the list alone
         Assert.True(_reports[^1].CanPlay);
         Assert.Equal(0, _reports[^1].BytesTotal);
+
+        // Same size, new change time: the cached hash no longer holds.
+        Write("System/L2.exe", "bad client");
+        await RunAsync();
+        Assert.Equal("new client", Read("System/L2.exe"));
     }
 
     [Fact]
